@@ -7,7 +7,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using REPOLib.Extensions;
 using UnityEngine;
 
 namespace EmpressSisyphusFix
