@@ -56,11 +56,11 @@ namespace EmpressSisyphusFix.Example
             MonoBehaviour.RunFrame();
 
             Console.WriteLine($"Level: {level.name}");
-            Console.WriteLine($"Start rooms: {string.Join(", ", level.StartRooms?.Select(startRoom => startRoom.Id) ?? Enumerable.Empty<string>())}");
+            Console.WriteLine($"Start rooms: {Join(level.StartRooms, startRoom => startRoom.Id)}");
             var modules = new[] { level.ModulesNormal1, level.ModulesPassage1, level.ModulesDeadEnd1, level.ModulesExtraction1, level.ModulesNormal2, level.ModulesPassage2, level.ModulesDeadEnd2, level.ModulesExtraction2, level.ModulesNormal3, level.ModulesPassage3, level.ModulesDeadEnd3, level.ModulesExtraction3 };
             Console.WriteLine($"Module list sizes: {string.Join(" ", modules.Select(list => list?.Count ?? 0))}");
-            Console.WriteLine($"Valuable presets: {string.Join(", ", level.ValuablePresets?.Select(preset => preset.name) ?? Enumerable.Empty<string>())}");
-            Console.WriteLine($"Ambience presets: {string.Join(", ", level.AmbiencePresets?.Select(preset => preset.name) ?? Enumerable.Empty<string>())}");
+            Console.WriteLine($"Valuable presets: {Join(level.ValuablePresets, preset => preset.name)}");
+            Console.WriteLine($"Ambience presets: {Join(level.AmbiencePresets, preset => preset.name)}");
             foreach (Transform child in extraction.transform)
             {
                 Console.WriteLine($"Extraction point child: {child.gameObject.name} (active: {child.gameObject.activeSelf}, hidden: {child.gameObject.hideFlags.HasFlag(HideFlags.HideInHierarchy)})");
@@ -68,5 +68,8 @@ namespace EmpressSisyphusFix.Example
 
             Console.WriteLine($"Nav-mesh check of the start room's level point ran: {levelPoint.navMeshCheckRan}");
         }
+
+        // A list that the level may not have yet prints as nothing.
+        private static string Join<T>(IEnumerable<T> items, Func<T, string> text) => string.Join(", ", items?.Select(text) ?? Enumerable.Empty<string>());
     }
 }

@@ -220,7 +220,10 @@ namespace UnityEngine
         {
             var starting = Unstarted.ToList();
             Unstarted.Clear();
-            starting.Where(behaviour => behaviour != null).ToList().ForEach(behaviour => behaviour.Call("Start"));
+            foreach (var behaviour in starting.Where(behaviour => behaviour != null))
+            {
+                behaviour.Call("Start");
+            }
 
             foreach (var entry in Routines.ToList())
             {
