@@ -141,7 +141,6 @@ namespace EmpressSisyphusFix
 
             _empressLoggedMissingStartRoom = false;
 
-            EmpressPrepareLevel(empressLevel);
             // DontUnloadUnusedAsset keeps the bundle, level and room from being freed during
             // unused-asset cleanup while they are referenced only through this plugin.
             EmpressApplyHideFlags(empressBundle);
@@ -161,6 +160,7 @@ namespace EmpressSisyphusFix
                 return false;
             }
 
+            EmpressPrepareLevel(empressLevel);
             // The start rooms are replaced rather than appended to, so the level ends up with
             // exactly one start room, the registered prefab.
             empressLevel.StartRooms.Clear();

@@ -204,8 +204,12 @@ namespace EmpressSisyphusFix.Tests
             var room = SceneRoom("Start Room - Sisyphus");
             var blocker = new GameObject("Blocker");
             NetworkPrefabs.RegisterNetworkPrefab(PrefabId, blocker);
+            var original = new PrefabRef();
+            Sisyphus.StartRooms = new List<PrefabRef> { original };
+            Sisyphus.ModulesNormal1 = new List<PrefabRef> { new PrefabRef() };
             Frames(1);
-            Assert.Empty(Sisyphus.StartRooms);
+            Assert.Same(original, Assert.Single(Sisyphus.StartRooms));
+            Assert.Single(Sisyphus.ModulesNormal1);
 
             UnityEngine.Object.DestroyImmediate(room.gameObject);
             Frames(125);
