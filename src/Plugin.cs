@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace EmpressSisyphusFix
 {
-    [BepInPlugin("empress.repo.empresssisyphusfix", "EmpressSisyphusFix", "1.0.6")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
     public sealed class EmpressSisyphusFixPlugin : BaseUnityPlugin
     {
