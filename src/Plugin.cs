@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
@@ -643,7 +641,7 @@ namespace EmpressSisyphusFix
     internal static class EmpressSisyphusLevelPointNavMeshCheckPatch
     {
         [HarmonyPrefix]
-        private static bool EmpressPrefix(LevelPoint __instance, ref System.Collections.IEnumerator __result)
+        private static bool EmpressPrefix(LevelPoint __instance, ref IEnumerator __result)
         {
             if (!EmpressSisyphusFixPlugin.EmpressShouldSkipSisyphusLevelPointValidation(__instance))
             {
